@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.Linq;
 using MathNet.Numerics.LinearAlgebra.Single;
-using MathNet.Numerics.LinearAlgebra.Single.Factorization;
+using MathNet.Numerics.LinearAlgebra.Factorization;
 using System.Drawing;
 using System.IO;
-using MathNet.Numerics.LinearAlgebra.Generic;
+using MathNet.Numerics.LinearAlgebra;
 
 namespace Transform
 {
@@ -719,10 +719,10 @@ namespace Transform
 
 			Matrix<float> AAt = A.Multiply(At);
 
-			Evd eigenDecomposition = AAt.Evd();
+			Evd<float> eigenDecomposition = AAt.Evd();
 
-			Matrix<float> U = eigenDecomposition.EigenVectors();
-			Vector<float> S = eigenDecomposition.D().Diagonal();
+			Matrix<float> U = eigenDecomposition.EigenVectors;
+			Vector<float> S = eigenDecomposition.D.Diagonal();
 
 			// L1 normalisation makes the eigenvalue weights sum to 1.
 			Vector<float> weightingFactors = S.Normalize(1);
