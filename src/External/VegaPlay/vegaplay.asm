@@ -1,5 +1,5 @@
 ; VegaPlay, the 6502 player of every cartridge Transform makes (mapper 0, 32 KB PRG, 8 KB CHR).
-; RomProject.Export replaces each __TRANSFORM_..._ token below with the NSF's load, init and play
+; RomProject.Export replaces each __TRANSFORM_...__ token below with the NSF's load, init and play
 ; addresses, its song count and the paths of the music, palette and name-table files, then
 ; assembles this file and appends the 8 KB of tile data, which becomes the CHR.
 ; Written in what ASM6 and dasm both read: labels at column 0, no local labels.
