@@ -92,9 +92,10 @@ namespace Transform
         {
             // The 128-byte header must be read in full before any field is checked; a shorter
             // stream is rejected at once.
-            var header = new byte[NsfHeaderSize];
-            var readLen = stream.Read( header, 0, NsfHeaderSize );
-            if( readLen != NsfHeaderSize )
+            // ReadBytes calls Read until the count is reached or the stream ends, so a header that
+            // arrives in several chunks is read whole.
+            var header = new BinaryReader( stream ).ReadBytes( NsfHeaderSize );
+            if( header.Length != NsfHeaderSize )
             {
                 throw new InvalidDataException( "The file does not contain a complete NSF header" );
             }
@@ -174,17 +175,17 @@ namespace Transform
                     throw new InvalidDataException( "File has nonzero footer" );
                 }
 
-                // Music data is everything after the header. It is limited to 0x8000 bytes, the
-                // size of the $8000 to $FFFF range; for example 40,000 bytes of data is refused.
+                // Music data is everything after the header. It must fit between the load address
+                // and $FFFF; for example 40,000 bytes of data is refused, and at load address $8100
+                // more than 0x7F00 bytes is.
                 long remainingLength = stream.Length - stream.Position;
-                if( remainingLength > PrgBaseAddress )
+                if( remainingLength > 0x10000 - loadAddress )
                 {
                     throw new InvalidDataException( "The NSF's music data is too large" );
                 }
 
-                var musicData = new byte[remainingLength];
-                // A single Read call is relied on to return all remaining bytes.
-                stream.Read( musicData, 0, (int)remainingLength );
+                // ReadBytes keeps calling Read until all remaining bytes are in.
+                var musicData = new BinaryReader( stream ).ReadBytes( (int)remainingLength );
 
                 data = new NsfData( songName, artistName, copyright, totalSongs, loadAddress, initAddress, playAddress, musicData );
             }

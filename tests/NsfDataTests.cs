@@ -30,7 +30,8 @@ namespace Transform.Tests
         public void ParseReadsHeaderAndMusic()
         {
             var music = new byte[] { 0xA9, 0x00, 0x60, 0x60 };
-            var data = NsfData.Parse( new MemoryStream( MakeNsf( 3, 0x8000, 0x8000, 0x8003, music ) ) );
+            var nsf = MakeNsf( 3, 0x8000, 0x8000, 0x8003, music );
+            var data = NsfData.Parse( new MemoryStream( nsf ) );
 
             Assert.Equal( "Album", data.AlbumName );
             Assert.Equal( "Artist", data.ArtistName );
@@ -39,6 +40,19 @@ namespace Transform.Tests
             Assert.Equal( 0x8003, data.PlayAddress );
             Assert.Equal( 3, data.TotalSongs );
             Assert.Equal( music, data.MusicData );
+
+            // Buffered and network streams may return fewer bytes from a Read than were asked for.
+            Assert.Equal( music, NsfData.Parse( new ShortReadStream( nsf ) ).MusicData );
+        }
+
+        private class ShortReadStream : MemoryStream
+        {
+            public ShortReadStream( byte[] data ) : base( data ) { }
+
+            public override int Read( byte[] buffer, int offset, int count )
+            {
+                return base.Read( buffer, offset, Math.Min( count, 3 ) );
+            }
         }
 
         [Theory]
