@@ -62,6 +62,10 @@ namespace Transform
 
         public void SetAlbumImage( string path, NesImage image )
         {
+            if( m_albumImage != null && m_albumImage != image )
+            {
+                m_albumImage.Dispose();
+            }
             m_albumImagePath = path;
             m_albumImage = image;
         }
@@ -94,6 +98,7 @@ namespace Transform
             }
             catch( IOException e )
             {
+                File.Delete( dataPath );
                 MessageBox.Show( string.Format( "Couldn't load internal assembly resource: {0}", e.Message ), "Error", MessageBoxButtons.OK, MessageBoxIcon.Error );
                 return false;
             }
@@ -161,11 +166,24 @@ namespace Transform
             startInfo.RedirectStandardError = true;
 
             var process = Process.Start( startInfo );
-            // The assembler's exit code and redirected output are not read; the result is whatever
-            // ends up in the output temp file.
+            // Both redirected streams are drained while the assembler runs, so it can't block on a
+            // full pipe; a failed run or an empty program is reported with what it printed.
+            var errors = process.StandardError.ReadToEndAsync();
+            string output = process.StandardOutput.ReadToEnd() + errors.Result;
             process.WaitForExit();
+            bool assembled = process.ExitCode == 0;
+            process.Dispose();
 
             var vegaPlayBinary = ReadData( vegaPlayBinaryPath );
+            foreach( var tempPath in new[] { dataPath, palettePath, nametablePath, vegaPlayPath, vegaPlayBinaryPath } )
+            {
+                File.Delete( tempPath );
+            }
+            if( !assembled || vegaPlayBinary.Length == 0 )
+            {
+                MessageBox.Show( string.Format( "Couldn't assemble the ROM: {0}", output ), "Error", MessageBoxButtons.OK, MessageBoxIcon.Error );
+                return false;
+            }
             // The image is the assembled program followed directly by the tile data, in that
             // order.
             using( var resultStream = File.Create( targetPath ) )
@@ -185,12 +203,10 @@ namespace Transform
         {
             using( var stream = File.OpenRead( path ) )
             {
-                // Casting the length to int limits this to files under 2 GB; a single Read call is
-                // relied on to fill the buffer.
+                // Casting the length to int limits this to files under 2 GB; ReadBytes calls Read
+                // until the buffer is full.
                 int size = (int)stream.Length;
-                var data = new byte[size];
-                stream.Read( data, 0, size );
-                return data;
+                return new BinaryReader( stream ).ReadBytes( size );
             }
         }
 
