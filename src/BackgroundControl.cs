@@ -102,12 +102,13 @@ namespace Transform
         {
             var openFileDialog = new OpenFileDialog();
             openFileDialog.CheckFileExists = true;
-            openFileDialog.Filter = "Image Files (*.bmp, *.gif, *.jpeg, *.png, *.tiff)|*.bmp;*.jpg;*.jpeg;*.png;*.tiff";
+            openFileDialog.Filter = "Image Files (*.bmp, *.gif, *.jpeg, *.png, *.tiff)|*.bmp;*.gif;*.jpg;*.jpeg;*.png;*.tiff";
             openFileDialog.Multiselect = false;
             if( openFileDialog.ShowDialog() == DialogResult.OK )
             {
                 LoadImage( openFileDialog.FileName );
             }
+            openFileDialog.Dispose();
         }
 
         private void m_ditherCheckBox_CheckedChanged( object sender, EventArgs e )

@@ -274,10 +274,12 @@ namespace Transform
 
 				if (dialog.ShowDialog() != DialogResult.OK)
 				{
+					dialog.Dispose();
 					break;
 				}
 
 				string dataPath = dialog.FileName;
+				dialog.Dispose();
 
 				try
 				{
@@ -311,6 +313,7 @@ namespace Transform
 
 			if (dialog.ShowDialog() != DialogResult.OK)
 			{
+				dialog.Dispose();
 				return;
 			}
 
@@ -327,6 +330,7 @@ namespace Transform
 					System.Diagnostics.Process.Start(nestopiaPath, "\"" + romPath + "\"");
 				}
 			}
+			dialog.Dispose();
 		}
 	}
 }
